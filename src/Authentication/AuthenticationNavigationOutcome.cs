@@ -1,0 +1,8 @@
+namespace AgentDashboard.Authentication;
+
+public enum AuthenticationNavigationOutcome
+{
+    AwaitingWebAuthentication,
+    AgentDashboardRuntimeReady,
+    NavigationNotReady,
+}

@@ -1,0 +1,11 @@
+namespace AgentDashboard.Authentication;
+
+public enum AuthenticationRuntimeState
+{
+    Initializing,
+    SignedOut,
+    AwaitingWebAuthentication,
+    AgentDashboardRuntimeReady,
+    NavigationNotReady,
+    Failed,
+}

@@ -1,0 +1,6 @@
+namespace AgentDashboard.Authentication;
+
+public interface IAuthenticationRuntimeReadinessClassifier
+{
+    AuthenticationNavigationOutcome Classify(string uriString);
+}

@@ -1,0 +1,7 @@
+namespace AgentDashboard.Bootstrap.Activation;
+
+public enum StartupActivationKind
+{
+    MainWindow,
+    CustomProtocol
+}

@@ -1,0 +1,11 @@
+namespace AgentDashboard.Bootstrap;
+
+public enum BootstrapState
+{
+    NotStarted,
+    Initializing,
+    ConfigurationReady,
+    ServicesReady,
+    StartupReady,
+    Failed,
+}

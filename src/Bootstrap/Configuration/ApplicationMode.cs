@@ -1,0 +1,6 @@
+namespace AgentDashboard.Bootstrap.Configuration;
+
+public enum ApplicationMode
+{
+    User
+}

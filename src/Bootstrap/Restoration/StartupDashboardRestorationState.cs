@@ -1,0 +1,8 @@
+namespace AgentDashboard.Bootstrap.Restoration;
+
+public enum StartupDashboardRestorationState
+{
+    NotStarted,
+    InProgress,
+    Completed,
+}

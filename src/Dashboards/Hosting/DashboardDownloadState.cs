@@ -1,0 +1,8 @@
+namespace AgentDashboard.Dashboards.Hosting;
+
+public enum DashboardDownloadState
+{
+    InProgress,
+    Interrupted,
+    Completed
+}

@@ -1,0 +1,6 @@
+namespace AgentDashboard.Dashboards.Popups;
+
+public interface IAgentDashboardPopupRequestSource
+{
+    event EventHandler<DashboardNewWindowRequestedEventArgs>? NewWindowRequested;
+}

@@ -1,0 +1,6 @@
+namespace AgentDashboard.Dashboards.Popups;
+
+public interface IDashboardDeferral
+{
+    void Complete();
+}

@@ -1,0 +1,7 @@
+namespace AgentDashboard.Dashboards.Windowing;
+
+public enum DashboardKind
+{
+    Agent = 0,
+    Regular = 1
+}

@@ -1,0 +1,97 @@
+using AgentDashboard.Dashboards.Diagnostics;
+using AgentDashboard.Dashboards.Hosting;
+using AgentDashboard.Dashboards.Navigation;
+using AgentDashboard.Diagnostics;
+using AgentDashboard.Lifecycle;
+using AgentDashboard.LinkedDashboards;
+using AgentDashboard.Preferences;
+using AgentDashboard.UserMode.Coordination;
+using AgentDashboard.Authentication.Oidc;
+using AgentDashboard.WebView;
+using System;
+using System.Linq;
+
+namespace AgentDashboard.Dashboards.Windowing;
+
+public sealed class DashboardWindowControllerFactory : IDashboardWindowControllerFactory
+{
+    private readonly IWebViewEnvironmentProvider _environmentProvider;
+    private readonly DashboardWindowOptions _windowOptions;
+
+    private readonly DashboardNavigationValidator _navigationValidator;
+
+    private readonly IDashboardLifecycleDiagnostics _diagnostics;
+
+    private readonly IApplicationUserMessageService _userMessageService;
+
+    private readonly SettingsManager _settingsManager;
+
+    private readonly AgentDashboard.LinkedDashboards.AgentDashboardLinkedDashboardMenuContributor _linkedDashboardMenuContributor;
+
+    private readonly IOverviewActivationService _overviewActivationService;
+
+    private readonly IServiceProvider _serviceProvider;
+
+    private readonly DesktopSessionManager _desktopSessionManager;
+
+
+    public DashboardWindowControllerFactory(
+        IWebViewEnvironmentProvider environmentProvider,
+        DashboardWindowOptions windowOptions,
+            DashboardNavigationValidator navigationValidator,
+            IDashboardLifecycleDiagnostics diagnostics,
+            IApplicationUserMessageService userMessageService, 
+            SettingsManager settingsManager,
+            AgentDashboard.LinkedDashboards.AgentDashboardLinkedDashboardMenuContributor linkedDashboardMenuContributor,
+            IOverviewActivationService overviewActivationService,
+            IServiceProvider serviceProvider,
+            DesktopSessionManager desktopSessionManager)
+    {
+        _environmentProvider = environmentProvider;
+        _windowOptions = windowOptions;
+        _navigationValidator = navigationValidator;
+        _diagnostics = diagnostics;
+        _userMessageService = userMessageService;
+        _settingsManager = settingsManager;
+        _linkedDashboardMenuContributor = linkedDashboardMenuContributor;
+        _overviewActivationService = overviewActivationService;
+        _serviceProvider = serviceProvider;
+        _desktopSessionManager = desktopSessionManager;
+    }
+    public IDashboardWindowController Create() => Create(DashboardKind.Regular);
+
+    public IDashboardWindowController Create(DashboardKind kind, string? dashboardPreferredMonitor = null)
+    {
+        var settings = _settingsManager.GetSettings();
+        var monitors = MonitorInfo.GetAllMonitors().ToArray();
+        var presentation = DashboardWindowPresentationResolver.Resolve(
+            kind,
+            settings,
+            monitors.Select(m => new DashboardMonitorCandidate(m.DeviceId, m.IsPrimary)).ToArray(),
+            dashboardPreferredMonitor);
+        var monitor = monitors.FirstOrDefault(m => string.Equals(m.DeviceId, presentation.MonitorDeviceId, StringComparison.Ordinal));
+
+        IDashboardWindowView window;
+        if (kind == DashboardKind.AgentDashboard)
+        {
+            var lifecycle = (IApplicationLifecycle?)_serviceProvider.GetService(typeof(IApplicationLifecycle));
+            window = new AgentDashboardWindow(_settingsManager, () => (AgentDashboardWebMessageHandler?)_serviceProvider.GetService(typeof(AgentDashboardWebMessageHandler)), _linkedDashboardMenuContributor, _overviewActivationService, lifecycle, _diagnostics, monitor ?? throw new InvalidOperationException("No display is available for the Agent Dashboard."));
+        }
+        else
+        {
+            var options = new DashboardWindowOptions
+            {
+                Width = _windowOptions.Width,
+                Height = _windowOptions.Height,
+                StartMode = presentation.StartMode ?? DashboardStartMode.Maximized,
+                PreferredMonitor = monitor
+            };
+            var lifecycle2 = (IApplicationLifecycle?)_serviceProvider.GetService(typeof(IApplicationLifecycle));
+            window = new DashboardWindow(options, kind, _settingsManager, _overviewActivationService, lifecycle2);
+        }
+        var adapter = new DashboardWebViewAdapter(window.WebView, _desktopSessionManager);
+        var host = new DashboardHost(_environmentProvider, adapter, _navigationValidator, _diagnostics);
+
+        return new DashboardWindowController(window, host, _userMessageService, _diagnostics, wv => new DashboardHost(_environmentProvider, new DashboardWebViewAdapter(wv, _desktopSessionManager), _navigationValidator, _diagnostics));
+    }
+}

@@ -1,0 +1,7 @@
+namespace AgentDashboard.Dashboards.Windowing;
+
+public enum DashboardWindowOpenIntent
+{
+    ExplicitUser = 0,
+    Restoration = 1
+}

@@ -1,0 +1,7 @@
+namespace AgentDashboard.Dashboards.Windowing;
+
+public interface IDashboardWindowSnapshotSource
+{
+    event EventHandler? OpenWindowsChanged;
+    IReadOnlyList<DashboardWindowKey> GetOpenWindowsSnapshot();
+}

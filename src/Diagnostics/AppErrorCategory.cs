@@ -1,0 +1,11 @@
+namespace AgentDashboard.Diagnostics;
+
+public enum AppErrorCategory
+{
+    Configuration,
+    Authentication,
+    Backend,
+    WebView,
+    Window,
+    Shutdown
+}

@@ -1,0 +1,10 @@
+namespace AgentDashboard.Diagnostics;
+
+public enum AppErrorImpact
+{
+    FatalStartup,
+    IsolatedWindow,
+    Recoverable,
+    Rejected,
+    Cancelled
+}

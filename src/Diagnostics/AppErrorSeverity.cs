@@ -1,0 +1,8 @@
+namespace AgentDashboard.Diagnostics;
+
+public enum AppErrorSeverity
+{
+    Information,
+    Warning,
+    Error
+}

@@ -1,0 +1,6 @@
+namespace AgentDashboard.Diagnostics;
+
+public interface IApplicationDialogService
+{
+    void Show(string title, string message);
+}

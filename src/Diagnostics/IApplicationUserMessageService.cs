@@ -1,0 +1,6 @@
+namespace AgentDashboard.Diagnostics;
+
+public interface IApplicationUserMessageService
+{
+    void Show(AppUserMessage message);
+}

@@ -1,0 +1,6 @@
+namespace AgentDashboard;
+
+public interface IActivatable
+{
+    Task ActivateAsync(params object?[]? args);
+}

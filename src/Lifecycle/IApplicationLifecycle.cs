@@ -1,0 +1,10 @@
+namespace AgentDashboard.Lifecycle;
+
+public interface IApplicationLifecycle
+{
+    bool IsShutdownRequested { get; }
+    CancellationToken ShutdownToken { get; }
+    Task RequestShutdownAsync(
+        Func<CancellationToken, Task> closePrimaryWindowAsync,
+        CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,6 @@
+namespace AgentDashboard.LinkedDashboards;
+
+public interface IAgentDashboardHostMessageSender
+{
+    void PostJson(string messageJson);
+}

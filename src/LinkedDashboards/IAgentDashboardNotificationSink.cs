@@ -1,0 +1,6 @@
+namespace AgentDashboard.LinkedDashboards;
+
+public interface IAgentDashboardNotificationSink
+{
+    void ShowNotification(string title, string body);
+}

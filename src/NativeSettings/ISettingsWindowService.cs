@@ -1,0 +1,8 @@
+namespace AgentDashboard.NativeSettings;
+
+public interface ISettingsWindowService
+{
+    Task<bool> OpenOrActivateAsync(System.Windows.Window owner);
+    Task CloseForSessionInvalidationAsync();
+    Task CloseForShutdownAsync();
+}

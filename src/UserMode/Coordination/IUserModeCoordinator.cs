@@ -1,0 +1,6 @@
+namespace AgentDashboard.UserMode.Coordination;
+
+public interface IUserModeCoordinator
+{
+    bool IsFullUserModeActive { get; }
+}

@@ -1,0 +1,9 @@
+namespace AgentDashboard.UserMode.OverviewBridge;
+
+public enum DashboardOverviewOpenOutcome
+{
+    Opened,
+    Activated,
+    Rejected,
+    Failed
+}

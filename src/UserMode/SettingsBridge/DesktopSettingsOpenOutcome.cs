@@ -1,0 +1,9 @@
+namespace AgentDashboard.UserMode.SettingsBridge;
+
+public enum DesktopSettingsOpenOutcome
+{
+    Opened,
+    Activated,
+    Rejected,
+    Failed
+}
