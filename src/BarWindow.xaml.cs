@@ -14,6 +14,7 @@ using System.Windows.Interop;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Toolkit.Uwp.Notifications;
+using AgentDashboard.Preferences;
 
 namespace AgentDashboard
 {
@@ -52,7 +53,7 @@ namespace AgentDashboard
 
             // Applies the saved edge (Top when nothing was saved) and also saves settings, so the
             // settings file exists after the first window is built.
-            SetDockMode(_settings.DockMode);
+            SetDockMode(_settings.AgentDashboard.DockMode);
 
             Loaded += BarWindow_Loaded;
 
@@ -62,9 +63,9 @@ namespace AgentDashboard
             var defaultMonitor = monitors.FirstOrDefault();
             // A saved monitor ID that matches no connected display is ignored, and the fallback
             // stays.
-            if (_settings.PreferredMonitor != null)
+            if (_settings.AgentDashboard.PreferredMonitor != null)
             {
-                var preferredMonitor = monitors.FirstOrDefault(x => x.DeviceId == _settings.PreferredMonitor);
+                var preferredMonitor = monitors.FirstOrDefault(x => x.DeviceId == _settings.AgentDashboard.PreferredMonitor);
                 if (preferredMonitor != null)
                 {
                     defaultMonitor = preferredMonitor;
@@ -201,7 +202,7 @@ namespace AgentDashboard
 
             DockMode = dockMode;
 
-            _settings.DockMode = dockMode;
+            _settings.AgentDashboard.DockMode = dockMode;
             _settingsManager.SaveSettings(_settings);
         }
 
@@ -212,7 +213,7 @@ namespace AgentDashboard
         {
             Monitor = monitor;
 
-            _settings.PreferredMonitor = monitor.DeviceId;
+            _settings.AgentDashboard.PreferredMonitor = monitor.DeviceId;
             _settingsManager.SaveSettings(_settings);
         }
 
@@ -223,7 +224,7 @@ namespace AgentDashboard
             // must keep that member order.
             webView.CoreWebView2.Profile.PreferredColorScheme = (CoreWebView2PreferredColorScheme)colorScheme;
 
-            _settings.ColorScheme = colorScheme;
+            _settings.AgentDashboard.ColorScheme = colorScheme;
             _settingsManager.SaveSettings(_settings);
         }
 
@@ -301,14 +302,14 @@ namespace AgentDashboard
                 {
                     Header = AgentDashboard.Resources.Strings.app_theme_auto, 
                     IsCheckable = true, 
-                    IsChecked = _settings.ColorScheme == ColorScheme.Auto
+                    IsChecked = _settings.AgentDashboard.ColorScheme == ColorScheme.Auto
                 };
                 themeAuto.Click += (s, ex) => SetColorScheme(ColorScheme.Auto);
 
-                var themeLight = new MenuItem() { Header = AgentDashboard.Resources.Strings.app_theme_light, IsCheckable = true, IsChecked = _settings.ColorScheme == ColorScheme.Light };
+                var themeLight = new MenuItem() { Header = AgentDashboard.Resources.Strings.app_theme_light, IsCheckable = true, IsChecked = _settings.AgentDashboard.ColorScheme == ColorScheme.Light };
                 themeLight.Click += (s, ex) => SetColorScheme(ColorScheme.Light);
 
-                var themeDark = new MenuItem() { Header = AgentDashboard.Resources.Strings.app_theme_dark, IsCheckable = true, IsChecked = _settings.ColorScheme == ColorScheme.Dark };
+                var themeDark = new MenuItem() { Header = AgentDashboard.Resources.Strings.app_theme_dark, IsCheckable = true, IsChecked = _settings.AgentDashboard.ColorScheme == ColorScheme.Dark };
                 themeDark.Click += (s, ex) => SetColorScheme(ColorScheme.Dark);
 
                 var colorSchemesMenu = new MenuItem()

@@ -123,7 +123,7 @@ namespace AgentDashboard
             webView.CoreWebView2InitializationCompleted +=
                 (_, _) =>
                 {
-                    webView.CoreWebView2.Profile.PreferredColorScheme = _settings.AgentDashboard.ColorScheme;
+                    webView.CoreWebView2.Profile.PreferredColorScheme = (CoreWebView2PreferredColorScheme)_settings.AgentDashboard.ColorScheme;
                     webView.CoreWebView2.Settings.IsZoomControlEnabled = false;
                     webView.CoreWebView2.Settings.IsBuiltInErrorPageEnabled = false;
                     webView.CoreWebView2.Settings.AreDevToolsEnabled = false;
@@ -212,7 +212,7 @@ namespace AgentDashboard
             }
             else
             {
-                _authenticationObserver.ReportNavigationCompleted(webView.Source?.ToString(), isSuccess: true, isFrameMainFrame: false);
+                _authenticationObserver.ReportNavigationCompleted(webView.Source?.ToString(), isSuccess: true, isCancelled: false);
             }
 
             if (WindowState == WindowState.Minimized)
@@ -368,7 +368,7 @@ namespace AgentDashboard
             _settings.AgentDashboard.ColorScheme = args.ColorScheme;
             if (webView.CoreWebView2 != null)
             {
-                webView.CoreWebView2.Profile.PreferredColorScheme = args.ColorScheme;
+                webView.CoreWebView2.Profile.PreferredColorScheme = (CoreWebView2PreferredColorScheme)args.ColorScheme;
             }
         }
 
@@ -558,7 +558,7 @@ namespace AgentDashboard
         {
             return _overviewReadinessPolicy.IsTrustedOverviewRoute(uriString) ||
                 _readinessClassifier.Classify(uriString) ==
-                AuthenticationNavigationOutcome.AgentDashboardPreAuthentication ||
+                AuthenticationNavigationOutcome.AwaitingWebAuthentication ||
                 _readinessClassifier.Classify(uriString) ==
                 AuthenticationNavigationOutcome.AgentDashboardRuntimeReady;
         }
@@ -664,7 +664,7 @@ namespace AgentDashboard
         {
             if (_overviewReadinessPolicy.IsTrustedOverviewRoute(uriString) ||
                 _readinessClassifier.Classify(uriString) ==
-                AuthenticationNavigationOutcome.AgentDashboardPreAuthentication)
+                AuthenticationNavigationOutcome.AwaitingWebAuthentication)
             {
                 return true;
             }
@@ -672,7 +672,7 @@ namespace AgentDashboard
             if (IsHttpsUri(uriString))
             {
                 var currentOutcome = _readinessClassifier.Classify(webView.Source?.ToString());
-                if (currentOutcome != AuthenticationNavigationOutcome.AgentDashboardPreAuthentication)
+                if (currentOutcome != AuthenticationNavigationOutcome.AwaitingWebAuthentication)
                 {
                     return IsTrustedExternalAuthenticationUri(webView.Source?.ToString());
                 }

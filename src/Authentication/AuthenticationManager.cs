@@ -99,14 +99,14 @@ public sealed class AuthenticationManager : IAuthenticationManager
         {
             UpdateState(isCancelled
                 ? AuthenticationRuntimeState.NavigationCancelled
-                : AuthenticationRuntimeState.NavigationFailed);
+                : AuthenticationRuntimeState.Failed);
             return;
         }
 
         var classification = _classifier.Classify(uriString);
         switch (classification)
         {
-            case AuthenticationNavigationOutcome.AgentDashboardAuthenticationEntry:
+            case AuthenticationNavigationOutcome.AwaitingWebAuthentication:
                 UpdateState(AuthenticationRuntimeState.AwaitingWebAuthentication);
                 break;
 

@@ -7,5 +7,6 @@ public enum AuthenticationRuntimeState
     AwaitingWebAuthentication,
     AgentDashboardRuntimeReady,
     NavigationNotReady,
+    NavigationCancelled,
     Failed,
 }

@@ -8,12 +8,12 @@ public static class AppErrorCatalog
         new(
             Code: "AGD-CFG-001",
             Category: AppErrorCategory.Configuration,
-            Area: "Bootstrap",
+            Operation: "Bootstrap",
             Stage: state.ToString(),
             Severity: AppErrorSeverity.Error,
             Impact: AppErrorImpact.FatalStartup,
             CorrelationId: correlationId,
-            Message: "The application could not start because its configuration or startup setup is not valid.",
+            SafeMessage: "The application could not start because its configuration or startup setup is not valid.",
             Outcome: "Failed",
             Exception: exception);
 
@@ -29,12 +29,12 @@ public static class AppErrorCatalog
         new(
             Code: "AGD-WIN-001",
             Category: AppErrorCategory.Window,
-            Area: "SingleInstanceForward",
+            Operation: "SingleInstanceForward",
             Stage: "NamedPipeClientSend",
             Severity: AppErrorSeverity.Error,
             Impact: AppErrorImpact.Recoverable,
             CorrelationId: correlationId,
-            Message: "The running application instance could not be activated through the single-instance forwarding path.",
+            SafeMessage: "The running application instance could not be activated through the single-instance forwarding path.",
             Outcome: "Failed",
             Exception: exception);
 
@@ -50,12 +50,12 @@ public static class AppErrorCatalog
         new(
             Code: "AGD-WIN-002",
             Category: AppErrorCategory.Window,
-            Area: "ProtocolActivation",
+            Operation: "ProtocolActivation",
             Stage: "ParseOrDispatch",
             Severity: AppErrorSeverity.Warning,
             Impact: AppErrorImpact.Recoverable,
             CorrelationId: correlationId,
-            Message: "An incoming protocol or forwarded activation request could not be processed.",
+            SafeMessage: "An incoming protocol or forwarded activation request could not be processed.",
             Outcome: "Rejected",
             Exception: exception);
 
@@ -67,12 +67,12 @@ public static class AppErrorCatalog
         new(
             Code: "AGD-WVW-001",
             Category: AppErrorCategory.WebView,
-            Area: windowName,
+            Operation: windowName,
             Stage: stage,
             Severity: AppErrorSeverity.Error,
             Impact: AppErrorImpact.Recoverable,
             CorrelationId: correlationId,
-            Message: $"{windowName} could not initialize its embedded browser content safely.",
+            SafeMessage: $"{windowName} could not initialize its embedded browser content safely.",
             Outcome: "Failed",
             Exception: exception);
 
@@ -88,12 +88,12 @@ public static class AppErrorCatalog
         new(
             Code: "AGD-AUT-001",
             Category: AppErrorCategory.Authentication,
-            Area: "AuthenticationState",
+            Operation: "AuthenticationState",
             Stage: "RuntimeNotReady",
             Severity: AppErrorSeverity.Warning,
             Impact: AppErrorImpact.Recoverable,
             CorrelationId: correlationId,
-            Message: "The authenticated Agent Dashboard runtime is no longer available.",
+            SafeMessage: "The authenticated Agent Dashboard runtime is no longer available.",
             Outcome: "Invalidated");
 
     public static AppUserMessage AuthenticationInvalidatedMessage(string correlationId) =>
@@ -115,12 +115,12 @@ public static class AppErrorCatalog
                 ? "AGD-WVW-002"
                 : "AGD-WIN-003",
             Category: category,
-            Area: "DashboardOpen",
+            Operation: "DashboardOpen",
             Stage: stage,
             Severity: AppErrorSeverity.Error,
             Impact: AppErrorImpact.IsolatedWindow,
             CorrelationId: correlationId,
-            Message: "The selected regular dashboard could not be opened in its native window.",
+            SafeMessage: "The selected regular dashboard could not be opened in its native window.",
             DashboardId: dashboardId,
             Outcome: "Failed",
             Exception: exception);
@@ -141,12 +141,12 @@ public static class AppErrorCatalog
         new(
             Code: "AGD-WVW-003",
             Category: AppErrorCategory.WebView,
-            Area: "DashboardLoad",
+            Operation: "DashboardLoad",
             Stage: stage,
             Severity: AppErrorSeverity.Error,
             Impact: AppErrorImpact.IsolatedWindow,
             CorrelationId: correlationId,
-            Message: "The selected regular dashboard window could not finish loading protected content.",
+            SafeMessage: "The selected regular dashboard window could not finish loading protected content.",
             DashboardId: dashboardId,
             Outcome: "Failed",
             Exception: exception);
@@ -163,12 +163,12 @@ public static class AppErrorCatalog
         new(
             Code: "AGD-SHT-001",
             Category: AppErrorCategory.Shutdown,
-            Area: "Shutdown",
+            Operation: "Shutdown",
             Stage: stage,
             Severity: AppErrorSeverity.Warning,
             Impact: AppErrorImpact.Recoverable,
             CorrelationId: correlationId,
-            Message: "A cleanup step failed while the application was shutting down.",
+            SafeMessage: "A cleanup step failed while the application was shutting down.",
             Outcome: "Failed",
             Exception: exception);
 }

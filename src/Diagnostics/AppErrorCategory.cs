@@ -7,5 +7,7 @@ public enum AppErrorCategory
     Backend,
     WebView,
     Window,
-    Shutdown
+    Shutdown,
+    ApplicationFlow,
+    System
 }

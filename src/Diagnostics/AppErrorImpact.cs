@@ -6,5 +6,7 @@ public enum AppErrorImpact
     IsolatedWindow,
     Recoverable,
     Rejected,
-    Cancelled
+    Cancelled,
+    BlockedAction,
+    LocalComponent
 }

@@ -62,7 +62,7 @@ public static class AppCompositionRoot
         services.AddSingleton<IDashboardWindowControllerFactory, DashboardWindowControllerFactory>();
         services.AddSingleton<IDashboardWindowManager, DashboardWindowManager>();
         services.AddSingleton<IDashboardWindowSnapshotSource>(serviceProvider =>
-            serviceProvider.GetRequiredService<IDashboardWindowManager>());
+            (IDashboardWindowSnapshotSource)serviceProvider.GetRequiredService<IDashboardWindowManager>());
         services.AddSingleton<IApplicationLifecycle, ApplicationLifecycleManager>();
         services.AddSingleton<NavigationService>();
         services.AddSingleton<AgentDashboardPopupBridge>();

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Text;
 
 namespace AgentDashboard.Bootstrap.Diagnostics;
 
@@ -111,6 +112,26 @@ public sealed partial class BootstrapLogger
                 }
             }
         });
+    }
+
+    /// <summary>
+    /// Appends one record, opened by its local timestamp, to the day's file and then removes the
+    /// files past retention, both under the directory's lock.
+    /// </summary>
+    private void Write(Action<StringBuilder> appendRecord)
+    {
+        var now = _timeProvider.GetLocalNow();
+        var builder = new StringBuilder(now.ToString("yyyy-MM-dd HH:mm:ss.fff zzz", CultureInfo.InvariantCulture));
+        appendRecord(builder);
+
+        var directory = Path.GetFullPath(_options.LogDirectory);
+        var path = Path.Combine(directory, "bootstrap-" + now.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + ".log");
+        lock (DirectoryLocks.GetOrAdd(directory, _ => new object()))
+        {
+            Directory.CreateDirectory(directory);
+            AppendShared(path, builder.ToString());
+            CleanupExpiredLogs(directory, now.Date, path);
+        }
     }
 
     private static void AppendShared(string path, string contents)

@@ -2,7 +2,7 @@ namespace AgentDashboard.Bootstrap.Restoration;
 
 public enum StartupDashboardRestorationState
 {
-    NotStarted,
+    Pending,
     InProgress,
     Completed,
 }

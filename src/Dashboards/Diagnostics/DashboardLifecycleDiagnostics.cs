@@ -36,7 +36,7 @@ public sealed class DashboardLifecycleDiagnostics : IDashboardLifecycleDiagnosti
             "A lifecycle stage was recorded for the desktop runtime.",
             dashboardId,
             exception is OperationCanceledException ? "Cancelled" : exception is null ? "Observed" : "Failed",
-            Detail: exception));
+            Exception: exception));
 
     public void Report(AppDiagnosticEvent diagnosticEvent)
         => _logger.LogDiagnostic(diagnosticEvent);

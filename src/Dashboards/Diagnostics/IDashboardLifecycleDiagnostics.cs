@@ -6,6 +6,6 @@ public interface IDashboardLifecycleDiagnostics
 {
     string CreateCorrelationId();
 
-    void Trace(string stage, int? dashboardId = null, string? correlationId = null, Exception? exception = null);
+    void Trace(string eventName, int? dashboardId = null, string? correlationId = null, Exception? exception = null);
     void Report(AppDiagnosticEvent diagnosticEvent);
 }

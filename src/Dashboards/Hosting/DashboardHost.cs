@@ -41,7 +41,7 @@ public sealed class DashboardHost : IDashboardHost, IDisposable
     private readonly object _initializationSync = new();
     /// <summary>
     /// Holds downloads that were accepted and have not finished; an entry leaves when its state
-    /// moves off Pending, and Dispose disposes any that remain.
+    /// moves off InProgress, and Dispose disposes any that remain.
     /// </summary>
     private readonly HashSet<IDashboardDownloadOperation> _downloads = new();
 
@@ -575,9 +575,9 @@ public sealed class DashboardHost : IDashboardHost, IDisposable
                 exception: null);
         }
 
-        // Any state other than Pending counts as final, so the host unsubscribes, forgets the
+        // Any state other than InProgress counts as final, so the host unsubscribes, forgets the
         // operation and disposes it.
-        if (operation.State != DashboardDownloadState.Pending)
+        if (operation.State != DashboardDownloadState.InProgress)
         {
             operation.StateChanged -= DownloadOperationOnStateChanged;
             _downloads.Remove(operation);

@@ -49,7 +49,7 @@ public sealed class AgentDashboardPopupBridge
             var validationOutcome = _navigationValidator.TryParseTrustedDashboardRequest(
                 args.UriString,
                 out var request);
-            if (validationOutcome != DashboardNavigationValidationOutcome.Accepted)
+            if (validationOutcome != DashboardNavigationValidationOutcome.Allowed)
             {
                 _diagnostics.Trace($"PopupRejected:{validationOutcome}");
                 return;

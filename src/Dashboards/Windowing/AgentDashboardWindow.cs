@@ -3,7 +3,6 @@ using AgentDashboard.LinkedDashboards;
 using AgentDashboard.Dashboards.Diagnostics;
 using AgentDashboard.Lifecycle;
 using AgentDashboard.Preferences;
-using AgentDashboard.Dashboards.Abstractions;
 using AgentDashboard.UserMode.Coordination;
 using AgentDashboard.Resources;
 using Microsoft.Web.WebView2.Core;
@@ -164,7 +163,7 @@ public sealed class AgentDashboardWindow : AppBarWindow, IDashboardWindowView, I
         {
             if (content.WebView.CoreWebView2 is not null)
             {
-                content.WebView.CoreWebView2.Profile.PreferredColorScheme = args.ColorScheme;
+                content.WebView.CoreWebView2.Profile.PreferredColorScheme = (CoreWebView2PreferredColorScheme)args.ColorScheme;
             }
         }
     }
@@ -265,7 +264,7 @@ public sealed class AgentDashboardWindow : AppBarWindow, IDashboardWindowView, I
         {
             if (content.WebView.CoreWebView2 is not null)
             {
-                content.WebView.CoreWebView2.Profile.PreferredColorScheme = scheme;
+                content.WebView.CoreWebView2.Profile.PreferredColorScheme = (CoreWebView2PreferredColorScheme)scheme;
             }
         }
 

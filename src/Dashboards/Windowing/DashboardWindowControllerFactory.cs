@@ -72,7 +72,7 @@ public sealed class DashboardWindowControllerFactory : IDashboardWindowControlle
         var monitor = monitors.FirstOrDefault(m => string.Equals(m.DeviceId, presentation.MonitorDeviceId, StringComparison.Ordinal));
 
         IDashboardWindowView window;
-        if (kind == DashboardKind.AgentDashboard)
+        if (kind == DashboardKind.Agent)
         {
             var lifecycle = (IApplicationLifecycle?)_serviceProvider.GetService(typeof(IApplicationLifecycle));
             window = new AgentDashboardWindow(_settingsManager, () => (AgentDashboardWebMessageHandler?)_serviceProvider.GetService(typeof(AgentDashboardWebMessageHandler)), _linkedDashboardMenuContributor, _overviewActivationService, lifecycle, _diagnostics, monitor ?? throw new InvalidOperationException("No display is available for the Agent Dashboard."));

@@ -11,7 +11,7 @@ public static class DashboardWindowPresentationResolver
         string? dashboardPreferredMonitor = null)
     {
         var preferredMonitor = dashboardPreferredMonitor ??
-            (kind == DashboardKind.AgentDashboard
+            (kind == DashboardKind.Agent
                 ? settings.AgentDashboard.PreferredMonitor
                 : settings.DashboardWindows.PreferredMonitor);
         var targetMonitor = monitors.FirstOrDefault(monitor =>

@@ -1,0 +1,7 @@
+namespace AgentDashboard.Dashboards.Navigation;
+
+public enum NavigationPolicyDecision
+{
+    Allow,
+    Deny
+}

@@ -1,0 +1,3 @@
+namespace AgentDashboard.LinkedDashboards;
+
+public sealed record AgentDashboardLinkedDashboardItem(int DashboardId, string DisplayName);

@@ -1,0 +1,6 @@
+namespace AgentDashboard.LinkedDashboards;
+
+public sealed class AgentDashboardLinkedDashboardMenuBuilder
+{
+    public AgentDashboardLinkedDashboardMenuModel Build(AgentDashboardLinkedDashboardSnapshot snapshot) => throw new NotImplementedException();
+}

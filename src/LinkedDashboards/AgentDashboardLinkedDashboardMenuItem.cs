@@ -1,0 +1,3 @@
+namespace AgentDashboard.LinkedDashboards;
+
+public sealed record AgentDashboardLinkedDashboardMenuItem(int DashboardId, string HeaderText);

@@ -1,0 +1,3 @@
+namespace AgentDashboard.UserMode.SettingsBridge;
+
+public sealed record DesktopSettingsOpenRequest(Guid RequestId);
