@@ -1,8 +1,35 @@
+/*
+ * Shows and hides the overview window (MainWindow, attached at its construction) on the UI thread,
+ * for the dashboard window manager.
+ */
+using System.Windows;
+
 namespace AgentDashboard.UserMode.Coordination;
 
 public sealed class OverviewActivationService : IOverviewActivationService
 {
-    public void Attach(IActivatable window) => throw new NotImplementedException();
-    public Task ActivateAsync(CancellationToken cancellationToken = default) => throw new NotImplementedException();
-    public Task HideAsync() => throw new NotImplementedException();
+    private IActivatable? _window;
+
+    public void Attach(IActivatable window) => _window = window;
+
+    public async Task ActivateAsync(CancellationToken cancellationToken = default)
+    {
+        if (_window is not { } window)
+        {
+            return;
+        }
+
+        await await System.Windows.Application.Current.Dispatcher.InvokeAsync(
+            () => window.ActivateAsync(),
+            System.Windows.Threading.DispatcherPriority.Normal,
+            cancellationToken);
+    }
+
+    public async Task HideAsync()
+    {
+        if (_window is Window window)
+        {
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(window.Hide);
+        }
+    }
 }

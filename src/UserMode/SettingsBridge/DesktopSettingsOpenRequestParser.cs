@@ -47,7 +47,7 @@ public sealed class DesktopSettingsOpenRequestParser
         }
     }
 
-    private static bool HasExactProperties(
+    internal static bool HasExactProperties(
         JsonElement element,
         params string[] expected)
     {
@@ -68,7 +68,7 @@ public sealed class DesktopSettingsOpenRequestParser
             expected.All(names.Contains);
     }
 
-    private static bool HasString(
+    internal static bool HasString(
         JsonElement element,
         string name,
         string expected)
@@ -78,7 +78,7 @@ public sealed class DesktopSettingsOpenRequestParser
             value.GetString() == expected;
     }
 
-    private static bool HasInt(
+    internal static bool HasInt(
         JsonElement element,
         string name,
         int expected)
@@ -91,7 +91,7 @@ public sealed class DesktopSettingsOpenRequestParser
                 System.Globalization.CultureInfo.InvariantCulture);
     }
 
-    private static bool TryReadCanonicalRequestId(
+    internal static bool TryReadCanonicalRequestId(
         JsonElement element,
         out Guid requestId)
     {
