@@ -353,10 +353,12 @@ public sealed class DashboardHost : IDashboardHost, IDisposable
         DashboardNewWindowRequestedEventArgs args)
     {
         // The request is marked handled on every path. Only a trusted download URI is sent to the
-        // existing WebView, and all other popups are dropped.
+        // existing WebView, and all other popups are dropped; a trusted dashboard route is not a
+        // download, and an agent window's popup bridge opens it as a dashboard.
         args.Handled = true;
 
-        if (!_disposed && _downloadValidator.IsTrustedDownloadUri(args.UriString))
+        if (!_disposed && _downloadValidator.IsTrustedDownloadUri(args.UriString)
+            && _navigationValidator.TryParseTrustedDashboardRequest(args.UriString, out _) != DashboardNavigationValidationOutcome.Allowed)
         {
             args.UseExistingWebView = true;
             _diagnostics.Trace(

@@ -116,9 +116,9 @@ public sealed class DashboardWebViewAdapter : IDashboardWebViewAdapter
 
     private void CoreWebView2OnNewWindowRequested(object? sender, CoreWebView2NewWindowRequestedEventArgs args)
     {
-        var dashboardArgs = new Dashboards.Popups.DashboardNewWindowRequestedEventArgs(
-            args.Uri,
-            new Dashboards.Popups.CoreWebView2DeferralAdapter(args.GetDeferral()));
+        // No deferral: the host decides synchronously, and an agent window's popup bridge takes the
+        // one deferral this event needs.
+        var dashboardArgs = new Dashboards.Popups.DashboardNewWindowRequestedEventArgs(args.Uri);
 
         NewWindowRequested?.Invoke(this, dashboardArgs);
 

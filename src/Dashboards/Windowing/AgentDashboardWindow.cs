@@ -1,6 +1,7 @@
 using AgentDashboard.DetailFlyout;
 using AgentDashboard.LinkedDashboards;
 using AgentDashboard.Dashboards.Diagnostics;
+using AgentDashboard.Dashboards.Popups;
 using AgentDashboard.Lifecycle;
 using AgentDashboard.Preferences;
 using AgentDashboard.UserMode.Coordination;
@@ -23,6 +24,7 @@ public sealed class AgentDashboardWindow : AppBarWindow, IDashboardWindowView, I
     private readonly IOverviewActivationService _overviewActivationService;
     private readonly IApplicationLifecycle _applicationLifecycle;
     private readonly IDashboardLifecycleDiagnostics _diagnostics;
+    private readonly Func<AgentDashboardPopupBridgeSubscription> _popupSubscriptionFactory;
     private Func<Task>? _returnToOverview;
     private Func<int, Task>? _openLinkedDashboard;
     private bool _disposed;
@@ -37,7 +39,8 @@ public sealed class AgentDashboardWindow : AppBarWindow, IDashboardWindowView, I
         IOverviewActivationService overviewActivationService,
         IApplicationLifecycle applicationLifecycle,
         IDashboardLifecycleDiagnostics diagnostics,
-        MonitorInfo monitor)
+        MonitorInfo monitor,
+        Func<AgentDashboardPopupBridgeSubscription> popupSubscriptionFactory)
     {
         _settingsManager = settingsManager;
         _settingsManager.ColorSchemeChanged += OnColorSchemeChanged;
@@ -47,6 +50,7 @@ public sealed class AgentDashboardWindow : AppBarWindow, IDashboardWindowView, I
         _overviewActivationService = overviewActivationService;
         _applicationLifecycle = applicationLifecycle;
         _diagnostics = diagnostics;
+        _popupSubscriptionFactory = popupSubscriptionFactory;
 
         Title = "Agent Dashboard";
         ShowInTaskbar = false;
@@ -72,44 +76,8 @@ public sealed class AgentDashboardWindow : AppBarWindow, IDashboardWindowView, I
         LocationChanged?.Invoke(this, e);
     }
 
-    public Task WaitUntilLoadedAsync(CancellationToken cancellationToken = default)
-    {
-        if (IsLoaded)
-        {
-            return Task.CompletedTask;
-        }
-
-        var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        RoutedEventHandler? loaded = null;
-        var registration = default(CancellationTokenRegistration);
-
-        loaded = (_, _) =>
-        {
-            registration.Dispose();
-            if (loaded is not null)
-            {
-                Loaded -= loaded;
-            }
-
-            completion.TrySetResult();
-        };
-
-        Loaded += loaded;
-        if (cancellationToken.CanBeCanceled)
-        {
-            registration = cancellationToken.Register(() =>
-            {
-                if (loaded is not null)
-                {
-                    Loaded -= loaded;
-                }
-
-                completion.TrySetCanceled(cancellationToken);
-            });
-        }
-
-        return completion.Task;
-    }
+    public Task WaitUntilLoadedAsync(CancellationToken cancellationToken = default) =>
+        WindowLoading.WhenLoadedAsync(this, cancellationToken);
 
     public void ConfigureAgentReturn(Func<Task> returnAction)
     {
@@ -186,6 +154,10 @@ public sealed class AgentDashboardWindow : AppBarWindow, IDashboardWindowView, I
 
         content.WebMessageHandler.AttachHostMessageSender(
             new CoreWebView2HostMessageSender(initializedWebView.CoreWebView2));
+        // Popups of this page reach the popup bridge, which opens a trusted dashboard route.
+        content.PopupSource = new CoreWebView2PopupRequestSource(initializedWebView.CoreWebView2);
+        content.PopupSubscription = _popupSubscriptionFactory();
+        content.PopupSubscription.Attach(content.PopupSource);
         initializedWebView.CoreWebView2.WebMessageReceived += OnWebMessageReceived;
         initializedWebView.CoreWebView2.NavigationStarting += OnNavigationStarting;
         initializedWebView.CoreWebView2.NavigationCompleted += OnNavigationCompleted;
@@ -242,16 +214,14 @@ public sealed class AgentDashboardWindow : AppBarWindow, IDashboardWindowView, I
                 ? 120
                 : 60;
 
-        _settings.AgentDashboard.DockMode = mode;
-        _settingsManager.SaveSettings(_settings);
+        SaveAgentSettings(agent => agent.DockMode = mode);
     }
 
     private void SetMonitor(MonitorInfo monitor)
     {
         Monitor = monitor;
 
-        _settings.AgentDashboard.PreferredMonitor = monitor.DeviceId;
-        _settingsManager.SaveSettings(_settings);
+        SaveAgentSettings(agent => agent.PreferredMonitor = monitor.DeviceId);
     }
 
     private void SetColorScheme(ColorScheme scheme)
@@ -268,13 +238,25 @@ public sealed class AgentDashboardWindow : AppBarWindow, IDashboardWindowView, I
             }
         }
 
-        _settings.AgentDashboard.ColorScheme = scheme;
-        _settingsManager.SaveSettings(_settings);
+        SaveAgentSettings(agent => agent.ColorScheme = scheme);
 
         if (ContextMenu is not null)
         {
             ContextMenu.IsOpen = false;
         }
+    }
+
+    /// <summary>
+    /// Applies the change to this window's copy and to the settings as the file holds them now, and
+    /// saves those, so that what others wrote since this window read its copy (such as the startup
+    /// dashboards) is kept.
+    /// </summary>
+    private void SaveAgentSettings(Action<AgentDashboardSettings> update)
+    {
+        update(_settings.AgentDashboard);
+        var settings = _settingsManager.GetSettings();
+        update(settings.AgentDashboard);
+        _settingsManager.SaveSettings(settings);
     }
 
     private void RebuildContextMenu()
@@ -324,6 +306,7 @@ public sealed class AgentDashboardWindow : AppBarWindow, IDashboardWindowView, I
         };
 
         contextMenu.Items.Add(exitMenu);
+        ContextMenuTheme.Apply(contextMenu, _settings.AgentDashboard.ColorScheme);
     }
 
     private MenuItem BuildDockMenu()
@@ -438,8 +421,10 @@ public sealed class AgentDashboardWindow : AppBarWindow, IDashboardWindowView, I
 
         _contentRoot.Children.Remove(webView);
         webView.CoreWebView2InitializationCompleted -= OnInitializationCompleted;
+        content.PopupSubscription?.Dispose();
         try
         {
+            content.PopupSource?.Dispose();
             if (webView.CoreWebView2 is not null)
             {
                 webView.CoreWebView2.WebMessageReceived -= OnWebMessageReceived;
@@ -488,5 +473,9 @@ public sealed class AgentDashboardWindow : AppBarWindow, IDashboardWindowView, I
     private sealed record ContentSession(
         WebView2 WebView,
         AgentDashboardWebMessageHandler WebMessageHandler,
-        AgentDashboardDetailFlyoutManager DetailFlyout);
+        AgentDashboardDetailFlyoutManager DetailFlyout)
+    {
+        public CoreWebView2PopupRequestSource? PopupSource { get; set; }
+        public AgentDashboardPopupBridgeSubscription? PopupSubscription { get; set; }
+    }
 }

@@ -1,6 +1,7 @@
 using AgentDashboard.Dashboards.Diagnostics;
 using AgentDashboard.Dashboards.Hosting;
 using AgentDashboard.Dashboards.Navigation;
+using AgentDashboard.Dashboards.Popups;
 using AgentDashboard.Diagnostics;
 using AgentDashboard.Lifecycle;
 using AgentDashboard.LinkedDashboards;
@@ -75,7 +76,8 @@ public sealed class DashboardWindowControllerFactory : IDashboardWindowControlle
         if (kind == DashboardKind.Agent)
         {
             var lifecycle = (IApplicationLifecycle?)_serviceProvider.GetService(typeof(IApplicationLifecycle));
-            window = new AgentDashboardWindow(_settingsManager, () => (AgentDashboardWebMessageHandler?)_serviceProvider.GetService(typeof(AgentDashboardWebMessageHandler)), _linkedDashboardMenuContributor, _overviewActivationService, lifecycle, _diagnostics, monitor ?? throw new InvalidOperationException("No display is available for the Agent Dashboard."));
+            window = new AgentDashboardWindow(_settingsManager, () => (AgentDashboardWebMessageHandler?)_serviceProvider.GetService(typeof(AgentDashboardWebMessageHandler)), _linkedDashboardMenuContributor, _overviewActivationService, lifecycle, _diagnostics, monitor ?? throw new InvalidOperationException("No display is available for the Agent Dashboard."),
+                () => (AgentDashboardPopupBridgeSubscription)_serviceProvider.GetService(typeof(AgentDashboardPopupBridgeSubscription))!);
         }
         else
         {
@@ -86,8 +88,7 @@ public sealed class DashboardWindowControllerFactory : IDashboardWindowControlle
                 StartMode = presentation.StartMode ?? DashboardStartMode.Maximized,
                 PreferredMonitor = monitor
             };
-            var lifecycle2 = (IApplicationLifecycle?)_serviceProvider.GetService(typeof(IApplicationLifecycle));
-            window = new DashboardWindow(options, kind, _settingsManager, _overviewActivationService, lifecycle2);
+            window = new DashboardWindow(options);
         }
         var adapter = new DashboardWebViewAdapter(window.WebView, _desktopSessionManager);
         var host = new DashboardHost(_environmentProvider, adapter, _navigationValidator, _diagnostics);

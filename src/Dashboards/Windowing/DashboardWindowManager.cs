@@ -776,10 +776,11 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
         IDashboardWindowController controller = _controllerFactory.Create(key.Kind, monitorId);
         var registration = new WindowRegistration(key, controller);
         // The window's return and linked-dashboard requests are routed back into this manager with
-        // the shutdown token; only regular dashboards get the linked-dashboard callback.
+        // the shutdown token; only agent dashboards, whose bar menu lists the linked dashboards,
+        // get the linked-dashboard callback.
         controller.ConfigureAgentReturn(
             () => ReturnToOverviewAsync(key, _shutdownSource.Token));
-        if (key.Kind == DashboardKind.Regular)
+        if (key.Kind == DashboardKind.Agent)
         {
             controller.ConfigureLinkedDashboard(
                 id => ShowLinkedDashboardAsync(
