@@ -12,8 +12,8 @@ public sealed record AgentDashboardDetailColumn(string Id, string Name);
 public sealed record AgentDashboardDetailCell(string Text, string BackgroundColor, string TextColor);
 
 /// <summary>
-/// Each row holds its own list of cells; AgentDashboardDetailMessageParser makes the count match
-/// the request's Columns.
+/// Each row holds its own list of cells, and nothing here checks that the count matches the
+/// request's Columns.
 /// </summary>
 public sealed record AgentDashboardDetailRow(string Id, IReadOnlyList<AgentDashboardDetailCell> Cells);
 

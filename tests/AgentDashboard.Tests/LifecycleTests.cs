@@ -23,9 +23,7 @@ public class LifecycleTests
     [Fact]
     public async Task LosingTheReadySessionClosesProtectedWindowsAndTellsTheUser()
     {
-        var observer = _authentication.CreateObserver();
-        observer.AcquireOwnership();
-        observer.ReportNavigationCompleted($"{Service}/agent-dashboards/app", isSuccess: true, isCancelled: false);
+        var observer = ReadyOverview();
         await _windowManager.OpenDashboardAsync(new DashboardWindowKey(DashboardKind.Agent, 5));
 
         observer.ReportNavigationCompleted($"{Service}/agent-dashboards/app", isSuccess: false, isCancelled: false);
@@ -40,9 +38,7 @@ public class LifecycleTests
     [Fact]
     public async Task SignOutClosesProtectedWindowsWithoutAMessage()
     {
-        var observer = _authentication.CreateObserver();
-        observer.AcquireOwnership();
-        observer.ReportNavigationCompleted($"{Service}/agent-dashboards/app", isSuccess: true, isCancelled: false);
+        var observer = ReadyOverview();
         await _windowManager.OpenDashboardAsync(new DashboardWindowKey(DashboardKind.Regular, 9));
 
         observer.MarkSignedOut();
@@ -76,5 +72,13 @@ public class LifecycleTests
         Assert.Equal(
             DashboardWindowOpenOutcome.Rejected,
             await _windowManager.OpenDashboardAsync(new DashboardWindowKey(DashboardKind.Agent, 6)));
+    }
+
+    private AuthenticationNavigationObserver ReadyOverview()
+    {
+        var observer = _authentication.CreateObserver();
+        observer.AcquireOwnership();
+        observer.ReportNavigationCompleted($"{Service}/agent-dashboards/app", isSuccess: true, isCancelled: false);
+        return observer;
     }
 }

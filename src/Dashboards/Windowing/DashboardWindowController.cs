@@ -128,6 +128,8 @@ public sealed class DashboardWindowController : IDashboardWindowController
 
         _closed = true;
         Closed?.Invoke(this, EventArgs.Empty);
+        // The page's host lives as long as its window, however the window was closed.
+        Dispose();
     }
 
     private void ViewOnLocationChanged(object? sender, EventArgs e)
