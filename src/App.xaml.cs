@@ -150,9 +150,10 @@ public partial class App : Application
 
     private async Task OpenProtocolActivationAsync(ProtocolActivation activation)
     {
-        await _serviceProvider!.GetRequiredService<IOidcSessionManager>().SetLoginTenantAsync(activation.Tenant);
-        _serviceProvider.GetRequiredService<IStartupDashboardRestorationCoordinator>().SkipPendingRestoration();
-        await _serviceProvider.GetRequiredService<IDashboardWindowManager>().OpenDashboardAsync(
+        var services = _serviceProvider!;
+        await services.GetRequiredService<IOidcSessionManager>().SetLoginTenantAsync(activation.Tenant);
+        services.GetRequiredService<IStartupDashboardRestorationCoordinator>().SkipPendingRestoration();
+        await services.GetRequiredService<IDashboardWindowManager>().OpenDashboardAsync(
             new DashboardWindowKey(DashboardKind.Agent, activation.DashboardId));
     }
 }

@@ -27,20 +27,22 @@ public sealed class DesktopSessionManager
 
     public event EventHandler? SignedOut;
 
-    public async Task AttachAsync(WebView2 webView, CancellationToken cancellationToken = default)
+    /// <summary>
+    /// Both callers attach a WebView2 whose CoreWebView2 they have already initialized.
+    /// </summary>
+    public Task AttachAsync(WebView2 webView, CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        await webView.EnsureCoreWebView2Async();
         var coreWebView2 = webView.CoreWebView2;
-        if (!_attached.TryAdd(coreWebView2, this))
+        if (_attached.TryAdd(coreWebView2, this))
         {
-            return;
+            coreWebView2.AddWebResourceRequestedFilter(
+                _serviceUrl.GetLeftPart(UriPartial.Authority) + "/*",
+                CoreWebView2WebResourceContext.All);
+            coreWebView2.WebResourceRequested += OnWebResourceRequested;
         }
 
-        coreWebView2.AddWebResourceRequestedFilter(
-            _serviceUrl.GetLeftPart(UriPartial.Authority) + "/*",
-            CoreWebView2WebResourceContext.All);
-        coreWebView2.WebResourceRequested += OnWebResourceRequested;
+        return Task.CompletedTask;
     }
 
     private async void OnWebResourceRequested(object? sender, CoreWebView2WebResourceRequestedEventArgs args)
