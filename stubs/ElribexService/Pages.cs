@@ -18,7 +18,7 @@ public static class Pages
         <h1>Dashboards of {Encode(tenant)}</h1>
         <p id="bridge">Waiting for the desktop bridge.</p>
         <table>{string.Concat(dashboards.Select(OverviewRow))}</table>
-        <p><button id="settings" disabled>Desktop settings</button></p>
+        <p><button id="settings" disabled>Desktop settings</button> <span id="settings-state">Waiting for the settings bridge.</span></p>
         """,
         null,
         """
@@ -43,6 +43,7 @@ public static class Pages
               break;
             case 'desktopSettingsBridgeReady':
               settings.disabled = false;
+              document.getElementById('settings-state').textContent = 'Settings bridge ready.';
               break;
             case 'dashboardOverviewOpenDashboardResult':
             case 'desktopSettingsOpenResult':

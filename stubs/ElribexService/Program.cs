@@ -5,7 +5,7 @@
  * redirect page that hands the code on to the elribex-agent-dashboard:// scheme, and the overview,
  * agent dashboard and dashboard pages, each refused without an access token it issued for the page's
  * tenant. Tokens live in memory until it stops.
- * Start: dotnet run --project stubs/ElribexService [--urls http://localhost:5000] [--tenant demo]
+ * Start: dotnet run --project stubs/ElribexService [-- --urls http://localhost:5000 --tenant demo]
  */
 using System.Buffers.Text;
 using System.Collections.Concurrent;
