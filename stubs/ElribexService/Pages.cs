@@ -103,7 +103,7 @@ public static class Pages
         document.getElementById('hide').onclick = () => post({ type: 'agentDashboardDetailHide', version: 1, requestId: detailId });
         """);
 
-    public static IResult Regular(string tenant, Dashboard dashboard) => Page(
+    public static IResult Regular(Dashboard dashboard) => Page(
         dashboard.Name,
         $"""
         <h1>{Encode(dashboard.Name)}</h1>

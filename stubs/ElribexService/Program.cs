@@ -75,7 +75,7 @@ app.MapGet("/connect/authorize", (HttpRequest request) =>
 
     var tenant = string.IsNullOrWhiteSpace(query["tenant_id"]) ? defaultTenant : query["tenant_id"].ToString();
     var code = NewToken();
-    codes[code] = new AuthorizationCode(redirectUri!, challenge, query["nonce"], new Grant(clientId, Subject, tenant, query["scope"]));
+    codes[code] = new AuthorizationCode(redirectUri!, challenge, query["nonce"], new Grant(clientId, tenant, query["scope"]));
     return Results.Redirect(QueryHelpers.AddQueryString(redirectUri!, new Dictionary<string, string?> { ["code"] = code, ["state"] = query["state"] }));
 });
 
@@ -99,9 +99,10 @@ app.MapPost("/connect/token", async (HttpRequest request) =>
 
             break;
         case "refresh_token":
-            if (refreshTokens.TryGetValue(form["refresh_token"].ToString(), out var refreshed) &&
+            var presented = form["refresh_token"].ToString();
+            if (refreshTokens.TryGetValue(presented, out var refreshed) &&
                 refreshed.ClientId == form["client_id"] &&
-                refreshTokens.TryRemove(form["refresh_token"].ToString(), out _))
+                refreshTokens.TryRemove(presented, out _))
             {
                 grant = refreshed;
             }
@@ -117,17 +118,18 @@ app.MapPost("/connect/token", async (HttpRequest request) =>
     }
 
     var now = DateTimeOffset.UtcNow;
+    var expires = now.AddSeconds(AccessTokenLifetimeSeconds);
     var accessToken = NewToken();
     var refreshToken = NewToken();
-    accessTokens[accessToken] = (grant, now.AddSeconds(AccessTokenLifetimeSeconds));
+    accessTokens[accessToken] = (grant, expires);
     refreshTokens[refreshToken] = grant;
     var claims = new Dictionary<string, object>
     {
         ["iss"] = IssuerOf(request),
         ["aud"] = grant.ClientId,
-        ["sub"] = grant.Subject,
+        ["sub"] = Subject,
         ["iat"] = now.ToUnixTimeSeconds(),
-        ["exp"] = now.AddSeconds(AccessTokenLifetimeSeconds).ToUnixTimeSeconds(),
+        ["exp"] = expires.ToUnixTimeSeconds(),
         ["tenant_id"] = grant.Tenant
     };
     if (nonce is not null)
@@ -147,7 +149,7 @@ app.MapPost("/connect/token", async (HttpRequest request) =>
 });
 
 app.MapGet("/connect/userinfo", (HttpRequest request) =>
-    GrantOf(request) is { } grant ? Results.Json(new { sub = grant.Subject, tenant_id = grant.Tenant }) : Results.Unauthorized());
+    GrantOf(request) is { } grant ? Results.Json(new { sub = Subject, tenant_id = grant.Tenant }) : Results.Unauthorized());
 
 // The browser ends the sign-in here; the custom scheme starts the program's second instance, which
 // forwards the link to the first.
@@ -163,7 +165,7 @@ app.MapGet("/agent-dashboards/app/id/{id:int}", (HttpRequest request, int id) =>
         : Results.NotFound()));
 
 app.MapGet("/dashboards/{id:int}", (HttpRequest request, int id) =>
-    ForTenant(request, tenant => Dashboard.Find(id, "regular") is { } dashboard ? Pages.Regular(tenant, dashboard) : Results.NotFound()));
+    ForTenant(request, tenant => Dashboard.Find(id, "regular") is { } dashboard ? Pages.Regular(dashboard) : Results.NotFound()));
 
 app.Run();
 
@@ -198,6 +200,6 @@ IResult ForTenant(HttpRequest request, Func<string, IResult> page)
         : Results.Unauthorized();
 }
 
-record Grant(string ClientId, string Subject, string Tenant, string? Scope);
+record Grant(string ClientId, string Tenant, string? Scope);
 
 record AuthorizationCode(string RedirectUri, string CodeChallenge, string? Nonce, Grant Grant);
