@@ -230,9 +230,9 @@ namespace AgentDashboard
 
         protected override async void OnContentRendered(EventArgs e)
         {
-            // The WebView2 user data folder goes under the roaming application data folder, so
-            // cookies and saved passwords persist across runs.
-            var userLocalAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            // The WebView2 user data folder goes under the app's own local application data
+            // folder, so cookies and saved passwords persist across runs.
+            var userLocalAppDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Elribex", "AgentDashboard", "WebView2");
 
             var env = await CoreWebView2Environment.CreateAsync(null, userLocalAppDataPath);
             await webView.EnsureCoreWebView2Async(env);

@@ -74,7 +74,17 @@ public class NavigationService
 
         if (targetWindow is IActivatable activatableWindow)
         {
-            await activatableWindow.ActivateAsync(args);
+            try
+            {
+                await activatableWindow.ActivateAsync(args);
+            }
+            catch
+            {
+                // A failed activation leaves the previous window current, so a later navigation
+                // still closes it.
+                _currentWindow = previousWindow;
+                throw;
+            }
         }
 
         if (!targetWindow.IsVisible)

@@ -32,6 +32,7 @@ public sealed class AppBootstrapper
     public BootstrapResult Run(string[] args)
     {
         var state = BootstrapState.Initializing;
+        ServiceProvider? serviceProvider = null;
 
         try
         {
@@ -40,7 +41,7 @@ public sealed class AppBootstrapper
             var options = ReadOptions(configuration);
             state = BootstrapState.ConfigurationReady;
 
-            var serviceProvider = AppCompositionRoot.Build(configuration);
+            serviceProvider = AppCompositionRoot.Build(configuration);
             state = BootstrapState.ServicesReady;
 
             var startupActivation = StartupActivationSelector.Select(args);
@@ -57,6 +58,8 @@ public sealed class AppBootstrapper
         }
         catch (Exception exception)
         {
+            // A failed start hands on no services, so the ones already built are released here.
+            serviceProvider?.Dispose();
             var correlationId = DiagnosticCorrelation.Create();
             _logger.LogDiagnostic(
                 AppErrorCatalog.BootstrapFailure(

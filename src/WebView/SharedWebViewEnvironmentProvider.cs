@@ -18,7 +18,7 @@ public sealed class SharedWebViewEnvironmentProvider : IWebViewEnvironmentProvid
     }
 
     public string UserDataFolder =>
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Elribex", "AgentDashboard", "WebView2");
 
     public Task<CoreWebView2Environment> GetEnvironmentAsync()
     {

@@ -55,9 +55,10 @@ public class BootstrapTests
     public void ActivationSelectsMainWindowOrProtocolAndRejectsMalformedLinks()
     {
         Assert.Equal(StartupActivationKind.MainWindow, StartupActivationSelector.Select([]).Kind);
-        Assert.Equal(
-            StartupActivationKind.MainWindow,
-            StartupActivationSelector.Select(["elribex-agent-dashboard://oidc/callback?code=1"]).Kind);
+        foreach (var argument in new[] { "elribex-agent-dashboard://oidc/callback?code=1", "https://tenant-a/id/4", "--minimized" })
+        {
+            Assert.Equal(StartupActivationKind.MainWindow, StartupActivationSelector.Select([argument]).Kind);
+        }
 
         var request = StartupActivationSelector.Select(["agent-dashboard://tenant-a/id/42"]);
         Assert.Equal(StartupActivationKind.CustomProtocol, request.Kind);
@@ -67,7 +68,7 @@ public class BootstrapTests
         foreach (var link in new[]
                  {
                      "agent-dashboard://tenant-a/id/0", "agent-dashboard://tenant-a/dashboard/4",
-                     "agent-dashboard://tenant-a/id/4?x=1", "https://tenant-a/id/4", "not a link"
+                     "agent-dashboard://tenant-a/id/4?x=1"
                  })
         {
             Assert.Throws<FormatException>(() => StartupActivationSelector.Select([link]));

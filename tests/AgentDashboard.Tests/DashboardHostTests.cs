@@ -48,6 +48,7 @@ public sealed class DashboardHostTests
         var failures = new List<DashboardHostFailureEventArgs>();
         _host.FailureOccurred += (_, args) => failures.Add(args);
         await _host.ShowDashboardAsync(new DashboardNavigationRequest(7));
+        _adapter.RaiseNavigationStarting(_adapter.Source.AbsoluteUri);
 
         _adapter.RaiseNavigationCompleted(isSuccess: false);
 
@@ -60,6 +61,20 @@ public sealed class DashboardHostTests
         Assert.Single(failures);
         _adapter.RaiseProcessFailed();
         Assert.Equal(2, failures.Count);
+    }
+
+    [Fact]
+    public async Task TheSupersededNavigationsCancelledCompletionLeavesTheNewRequestLoading()
+    {
+        await _host.ShowDashboardAsync(new DashboardNavigationRequest(7));
+        _adapter.RaiseNavigationStarting(_adapter.Source.AbsoluteUri, navigationId: 1);
+        await _host.ShowDashboardAsync(new DashboardNavigationRequest(8));
+        _adapter.RaiseNavigationStarting(_adapter.Source.AbsoluteUri, navigationId: 2);
+
+        _adapter.RaiseNavigationCompleted(isSuccess: false, isCancelled: true, navigationId: 1);
+        Assert.Equal(DashboardHostState.Loading, _host.State);
+        _adapter.RaiseNavigationCompleted(isSuccess: true, navigationId: 2);
+        await _host.WaitUntilReadyAsync();
     }
 
     [Fact]
@@ -97,6 +112,33 @@ public sealed class DashboardHostTests
 
         _dialog.Result = null;
         Assert.True(_adapter.RaiseDownloadStarting("https://svc.test/files/2", null).Cancel);
+    }
+
+    [Fact]
+    public async Task TheSharedEnvironmentIsCreatedOnceInTheAppsOwnFolder()
+    {
+        var factory = new RecordingEnvironmentFactory();
+        var provider = new SharedWebViewEnvironmentProvider(factory);
+
+        await provider.GetEnvironmentAsync();
+        await provider.GetEnvironmentAsync();
+
+        string folder = Assert.Single(factory.UserDataFolders);
+        Assert.Equal(
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Elribex", "AgentDashboard", "WebView2"),
+            folder);
+    }
+
+    private sealed class RecordingEnvironmentFactory : IWebViewEnvironmentFactory
+    {
+        public List<string> UserDataFolders { get; } = new();
+
+        public Task<CoreWebView2Environment> CreateAsync(
+            string? browserExecutableFolder, string userDataFolder, CoreWebView2EnvironmentOptions? options)
+        {
+            UserDataFolders.Add(userDataFolder);
+            return Task.FromResult<CoreWebView2Environment>(null!);
+        }
     }
 
     private sealed class NullEnvironmentProvider : IWebViewEnvironmentProvider
@@ -152,15 +194,18 @@ public sealed class DashboardHostTests
         {
         }
 
-        public bool RaiseNavigationStarting(string uriString)
+        public bool RaiseNavigationStarting(string uriString, ulong navigationId = 0)
         {
-            var args = new DashboardNavigationStartingEventArgs { UriString = uriString };
+            var args = new DashboardNavigationStartingEventArgs { UriString = uriString, NavigationId = navigationId };
             NavigationStarting?.Invoke(this, args);
             return args.Cancel;
         }
 
-        public void RaiseNavigationCompleted(bool isSuccess, bool isCancelled = false) =>
-            NavigationCompleted?.Invoke(this, new DashboardNavigationCompletedEventArgs { IsSuccess = isSuccess, IsCancelled = isCancelled });
+        public void RaiseNavigationCompleted(bool isSuccess, bool isCancelled = false, ulong navigationId = 0) =>
+            NavigationCompleted?.Invoke(this, new DashboardNavigationCompletedEventArgs
+            {
+                IsSuccess = isSuccess, IsCancelled = isCancelled, NavigationId = navigationId
+            });
 
         public DashboardNewWindowRequestedEventArgs RaiseNewWindowRequested(string uriString)
         {

@@ -76,6 +76,17 @@ public sealed class DashboardWindowManagerTests : IDisposable
         Assert.Equal(DashboardWindowCloseReason.ReservationRollback, rolledBack.LastCloseReason);
         Assert.True(rolledBack.IsDisposed);
         Assert.Equal([Agent3], _manager.GetOpenWindowsSnapshot());
+
+        var agent4 = new DashboardWindowKey(DashboardKind.Agent, 4);
+        using var leaving = new CancellationTokenSource();
+        Task<DashboardWindowOpenOutcome> creating = _manager.OpenDashboardAsync(agent4);
+        Task<DashboardWindowOpenOutcome> left = _manager.OpenDashboardAsync(agent4, leaving.Token);
+        leaving.Cancel();
+        Assert.Equal(DashboardWindowOpenOutcome.Rejected, await left);
+        Task<DashboardWindowOpenOutcome> rejoined = _manager.OpenDashboardAsync(agent4);
+        Assert.Equal(3, _factory.Created.Count);
+        await _manager.CloseDashboardAsync(agent4);
+        Assert.Equal([DashboardWindowOpenOutcome.Rejected, DashboardWindowOpenOutcome.Rejected], await Task.WhenAll(creating, rejoined));
     }
 
     [Fact]

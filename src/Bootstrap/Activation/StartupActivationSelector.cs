@@ -15,8 +15,10 @@ public static class StartupActivationSelector
         var customUrl = GetCustomUrl(args);
         if (!string.IsNullOrWhiteSpace(customUrl))
         {
-            if (Uri.TryCreate(customUrl, UriKind.Absolute, out var uri) &&
-                uri.Scheme.Equals("elribex-agent-dashboard", StringComparison.OrdinalIgnoreCase))
+            // Only a dashboard link is parsed; the sign-in callback and any other argument, such as
+            // a flag or a path, open the main window.
+            if (!Uri.TryCreate(customUrl, UriKind.Absolute, out var uri) ||
+                !uri.Scheme.Equals("agent-dashboard", StringComparison.OrdinalIgnoreCase))
             {
                 return new StartupActivationRequest { Kind = StartupActivationKind.MainWindow };
             }

@@ -56,6 +56,11 @@ public sealed class DashboardHost : IDashboardHost, IDisposable
     /// flag that WaitUntilReadyAsync reads.
     /// </summary>
     private TaskCompletionSource<bool>? _navigationCompletion;
+    /// <summary>
+    /// The last navigation NavigationStarting allowed for the current request; cleared on each new
+    /// request, so a completion of a superseded navigation is ignored.
+    /// </summary>
+    private ulong? _navigationId;
     private bool _disposed;
     /// <summary>
     /// Used by every trace call; each public entry point may replace it, and later events keep the
@@ -145,6 +150,7 @@ public sealed class DashboardHost : IDashboardHost, IDisposable
         // CurrentRequest must be set before Navigate, because NavigationStarting validates the URI
         // against it and cancels every navigation while it is null.
         CurrentRequest = request;
+        _navigationId = null;
         _state = DashboardHostState.Loading;
         // RunContinuationsAsynchronously stops waiter continuations from running inline inside the
         // NavigationCompleted handler.
@@ -223,6 +229,9 @@ public sealed class DashboardHost : IDashboardHost, IDisposable
     private async Task InitializeCoreAsync()
     {
         _state = DashboardHostState.Initializing;
+        // Read before the first await: Dispose may dispose the source while the environment is
+        // awaited, and its token still reports the cancellation.
+        CancellationToken lifetimeToken = _lifetimeCancellationTokenSource.Token;
 
         try
         {
@@ -237,10 +246,10 @@ public sealed class DashboardHost : IDashboardHost, IDisposable
             var environment = await _environmentProvider.GetEnvironmentAsync().ConfigureAwait(true);
             // Dispose may run while the environment is awaited, so the host stops here before
             // touching the adapter.
-            _lifetimeCancellationTokenSource.Token.ThrowIfCancellationRequested();
+            lifetimeToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();
             await _webViewAdapter.EnsureInitializedAsync(environment).ConfigureAwait(true);
-            _lifetimeCancellationTokenSource.Token.ThrowIfCancellationRequested();
+            lifetimeToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();
             // Handlers are attached only after both steps succeed, so no policy event reaches the
             // host before then.
@@ -318,17 +327,21 @@ public sealed class DashboardHost : IDashboardHost, IDisposable
                 correlationId: _currentCorrelationId,
                 exception: null);
         }
+        else
+        {
+            _navigationId = args.NavigationId;
+        }
     }
 
     private void WebViewAdapterOnNavigationCompleted(object? sender, DashboardNavigationCompletedEventArgs args)
     {
-        if (_disposed)
+        if (_disposed || args.NavigationId != _navigationId)
         {
             return;
         }
 
-        // Each completion overwrites the state, so a later failed navigation turns Ready into
-        // Failed.
+        // Each completion of an allowed navigation overwrites the state, so a later failed
+        // navigation turns Ready into Failed.
         _state = args.IsSuccess ? DashboardHostState.Ready : DashboardHostState.Failed;
         // TrySetResult lets only the first completion for a request decide the result.
         _navigationCompletion?.TrySetResult(args.IsSuccess);

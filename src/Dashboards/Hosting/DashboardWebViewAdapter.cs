@@ -98,7 +98,8 @@ public sealed class DashboardWebViewAdapter : IDashboardWebViewAdapter
     {
         var dashboardArgs = new DashboardNavigationStartingEventArgs
         {
-            UriString = args.Uri
+            UriString = args.Uri,
+            NavigationId = args.NavigationId
         };
 
         NavigationStarting?.Invoke(this, dashboardArgs);
@@ -110,7 +111,8 @@ public sealed class DashboardWebViewAdapter : IDashboardWebViewAdapter
         NavigationCompleted?.Invoke(this, new DashboardNavigationCompletedEventArgs
         {
             IsSuccess = args.IsSuccess,
-            IsCancelled = args.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled
+            IsCancelled = args.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled,
+            NavigationId = args.NavigationId
         });
     }
 

@@ -13,11 +13,15 @@ public sealed class DashboardNavigationCompletedEventArgs : EventArgs
     public required bool IsSuccess { get; init; }
 
     public required bool IsCancelled { get; init; }
+
+    public ulong NavigationId { get; init; }
 }
 
 public sealed class DashboardNavigationStartingEventArgs : EventArgs
 {
     public required string UriString { get; init; }
+
+    public ulong NavigationId { get; init; }
 
     public bool Cancel { get; set; }
 }

@@ -32,6 +32,12 @@ internal sealed class CoreWebView2PopupRequestSource :
         object? sender,
         CoreWebView2NewWindowRequestedEventArgs args)
     {
+        // Without a subscriber nobody would complete the deferral, so none is taken.
+        if (NewWindowRequested is null)
+        {
+            return;
+        }
+
         var dashboardArgs = new DashboardNewWindowRequestedEventArgs(
             args.Uri,
             new CoreWebView2DeferralAdapter(args.GetDeferral()));

@@ -72,8 +72,8 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
     /// </summary>
     private readonly SemaphoreSlim _legacyGate = new(1, 1);
     /// <summary>
-    /// Serializes regular-kind opens, so finding an existing regular window and then replacing or
-    /// creating one is not interleaved with another regular open.
+    /// Serializes regular-kind opens and ShowDashboardAsync's in-place swap, so finding an existing
+    /// regular window and then replacing, swapping or creating one is not interleaved with another.
     /// </summary>
     private readonly SemaphoreSlim _agentReplacementGate = new(1, 1);
     private bool _shutdownRequested;
@@ -115,6 +115,7 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
     public async Task ShowDashboardAsync(DashboardNavigationRequest request, CancellationToken cancellationToken = default)
     {
         await _legacyGate.WaitAsync(cancellationToken);
+        bool replacementGateHeld = false;
         try
         {
             ThrowIfDisposed();
@@ -140,6 +141,8 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
                 && key.Kind == DashboardKind.Regular
                 && legacy.Key != key)
             {
+                await _agentReplacementGate.WaitAsync(cancellationToken);
+                replacementGateHeld = true;
                 DashboardWindowKey previousKey = legacy.Key;
                 // Captured before the await, so a close of the new key during navigation makes
                 // TryEnsureExplicitIntent below skip recording it.
@@ -199,6 +202,11 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
         }
         finally
         {
+            if (replacementGateHeld)
+            {
+                _agentReplacementGate.Release();
+            }
+
             _legacyGate.Release();
         }
     }
@@ -408,24 +416,32 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
         }
         catch (Exception exception)
         {
-            // Other failures are reported with the KeyedCreate context and shown to the user;
-            // CreateRegistrationAsync has already closed and disposed the controller.
+            // Other failures are reported with the KeyedCreate context and shown to the user under
+            // the same correlation id; CreateRegistrationAsync has already closed and disposed the
+            // controller.
+            string correlationId = _diagnostics.CreateCorrelationId();
             _diagnostics.Report(
                 AppErrorCatalog.DashboardOpenFailure(
                     "KeyedCreate",
                     key.DashboardId,
-                    _diagnostics.CreateCorrelationId(),
+                    correlationId,
                     exception,
                     AppErrorCategory.Window));
             _userMessageService.Show(
-                AppErrorCatalog.DashboardOpenFailureMessage(_diagnostics.CreateCorrelationId()));
+                AppErrorCatalog.DashboardOpenFailureMessage(correlationId));
             return DashboardWindowOpenOutcome.Failed;
         }
         finally
         {
-            // Joining callers reach this too; removal is by identity and Dispose is idempotent, so
-            // the reservation is removed and disposed at most once.
-            CompleteReservation(key, reservation!);
+            // Joining callers reach this too, and a caller whose own wait was cancelled leaves while
+            // the shared creation may still run, so the reservation is completed only once that
+            // creation has ended; removal is by identity and Dispose is idempotent, so the
+            // reservation is removed and disposed at most once.
+            _ = reservation!.Task.ContinueWith(
+                _ => CompleteReservation(key, reservation),
+                CancellationToken.None,
+                TaskContinuationOptions.ExecuteSynchronously,
+                TaskScheduler.Default);
         }
     }
 
@@ -473,6 +489,7 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
         CancellationToken cancellationToken)
     {
         DashboardWindowKey previousKey = registration.Key;
+        string correlationId = _diagnostics.CreateCorrelationId();
         try
         {
             CancellationTokenSource closeSource;
@@ -488,7 +505,6 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
                 cancellationToken,
                 _shutdownSource.Token,
                 closeSource.Token);
-            string correlationId = _diagnostics.CreateCorrelationId();
             await registration.Controller.ReplaceDashboardAsync(
                 new DashboardNavigationRequest(key.Kind, key.DashboardId),
                 correlationId,
@@ -543,16 +559,16 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
         catch (Exception exception)
         {
             // Failures are reported under the AgentContentReplacement context and shown to the
-            // user; the window itself is not closed here.
+            // user with the replacement's correlation id; the window itself is not closed here.
             _diagnostics.Report(
                 AppErrorCatalog.DashboardOpenFailure(
                     "AgentContentReplacement",
                     key.DashboardId,
-                    _diagnostics.CreateCorrelationId(),
+                    correlationId,
                     exception,
                     AppErrorCategory.Window));
             _userMessageService.Show(
-                AppErrorCatalog.DashboardOpenFailureMessage(_diagnostics.CreateCorrelationId()));
+                AppErrorCatalog.DashboardOpenFailureMessage(correlationId));
             return DashboardWindowOpenOutcome.Failed;
         }
     }

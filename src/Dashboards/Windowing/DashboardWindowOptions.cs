@@ -1,5 +1,6 @@
 using AgentDashboard.Preferences;
 using Microsoft.Extensions.Configuration;
+using System.Globalization;
 
 namespace AgentDashboard.Dashboards.Windowing;
 
@@ -31,7 +32,7 @@ public static class DashboardWindowOptionsResolver
 
     private static double TryGetPositiveDouble(string? value, double fallbackValue)
     {
-        return double.TryParse(value, out var parsedValue) && parsedValue > 0
+        return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsedValue) && parsedValue > 0
             ? parsedValue
             : fallbackValue;
     }
