@@ -88,9 +88,9 @@ namespace AgentDashboard
                 webView.CoreWebView2.Settings.AreDevToolsEnabled = false;
                 webView.CoreWebView2.Settings.IsPasswordAutosaveEnabled = true;
 
-                webView.CoreWebView2.WebMessageReceived += (a, b) =>
+                webView.CoreWebView2.WebMessageReceived += (_, e) =>
                 {
-                    if (b.WebMessageAsJson == null)
+                    if (e.WebMessageAsJson == null)
                     {
                         return;
                     }
@@ -98,7 +98,7 @@ namespace AgentDashboard
                     // The page must post a flat JSON object of string values, for example type
                     // "notification" with title and body keys; a message without a type key is
                     // dropped.
-                    var data = JsonSerializer.Deserialize<Dictionary<string, string>>(b.WebMessageAsJson);
+                    var data = JsonSerializer.Deserialize<Dictionary<string, string>>(e.WebMessageAsJson);
                     if (data == null || !data.TryGetValue("type", out string? type))
                     {
                         return;
@@ -118,27 +118,27 @@ namespace AgentDashboard
                     }
                 };
 
-                webView.CoreWebView2.ContextMenuRequested += (o, r) =>
+                webView.CoreWebView2.ContextMenuRequested += (_, e) =>
                 {
-                    var menuItems = r.MenuItems;
+                    var menuItems = e.MenuItems;
                     // The deferral keeps WebView2 waiting until the WPF menu closes, and Handled
                     // stops the browser's own menu, so only the WPF one appears.
-                    var deferral = r.GetDeferral();
+                    var deferral = e.GetDeferral();
 
-                    r.Handled = true;
+                    e.Handled = true;
 
                     var cm = new ContextMenu();
 
                     // Completing on Closed releases WebView2 whether an item was clicked or the
                     // menu was dismissed.
-                    cm.Closed += (s, ex) => deferral.Complete();
+                    cm.Closed += (_, _) => deferral.Complete();
 
                     PopulateContextMenu(cm);
 
                     cm.IsOpen = true;
                 };
 
-                webView.CoreWebView2.DOMContentLoaded += async (t, x) =>
+                webView.CoreWebView2.DOMContentLoaded += async (_, _) =>
                 {
                     // Makes the body transparent and scrollable while an injected style hides
                     // WebKit scrollbars, so content can scroll inside the thin bar without visible
@@ -151,7 +151,7 @@ namespace AgentDashboard
                         @"document.getElementsByTagName('body')[0].appendChild(style)");
                 };
 
-                webView.CoreWebView2.SourceChanged += async (y, @as) =>
+                webView.CoreWebView2.SourceChanged += async (_, _) =>
                 {
                     string url = webView.Source.ToString();
                     // Any page whose URL lacks the /agent-dashboards/ segment returns to
@@ -165,10 +165,10 @@ namespace AgentDashboard
                     SetLastOpenedUri(url);
                 };
 
-                webView.CoreWebView2.NavigationCompleted += async (by, cm) =>
+                webView.CoreWebView2.NavigationCompleted += async (_, e) =>
                 {
                     // Any unsuccessful navigation falls back to MainWindow.
-                    if (!cm.IsSuccess)
+                    if (!e.IsSuccess)
                     {
                         await _navigationService.ShowAsync<MainWindow>();
                     }
@@ -255,16 +255,16 @@ namespace AgentDashboard
                     IsCheckable = true,
                     IsChecked = DockMode == AppBarDockMode.Top
                 };
-                positionTopMenu.Click += (s, ex) => SetDockMode(AppBarDockMode.Top);
+                positionTopMenu.Click += (_, _) => SetDockMode(AppBarDockMode.Top);
 
                 var positionBottomMenu = new MenuItem() { Header = AgentDashboard.Resources.Strings.position_bottom, IsCheckable = true, IsChecked = DockMode == AppBarDockMode.Bottom };
-                positionBottomMenu.Click += (s, ex) => SetDockMode(AppBarDockMode.Bottom);
+                positionBottomMenu.Click += (_, _) => SetDockMode(AppBarDockMode.Bottom);
 
                 var positionLeftMenu = new MenuItem() { Header = AgentDashboard.Resources.Strings.position_left, IsCheckable = true, IsChecked = DockMode == AppBarDockMode.Left };
-                positionLeftMenu.Click += (s, ex) => SetDockMode(AppBarDockMode.Left);
+                positionLeftMenu.Click += (_, _) => SetDockMode(AppBarDockMode.Left);
 
                 var positionRightMenu = new MenuItem() { Header = AgentDashboard.Resources.Strings.position_right, IsCheckable = true, IsChecked = DockMode == AppBarDockMode.Right };
-                positionRightMenu.Click += (s, ex) => SetDockMode(AppBarDockMode.Right);
+                positionRightMenu.Click += (_, _) => SetDockMode(AppBarDockMode.Right);
 
                 var positionsMenu = new MenuItem()
                 {
@@ -291,7 +291,7 @@ namespace AgentDashboard
                     var displayItem = new MenuItem() { Header = monitor.DeviceId, IsCheckable = true, IsChecked = Monitor.DeviceId == monitor.DeviceId };
                     // monitor is declared inside the loop, so each handler captures its own
                     // display.
-                    displayItem.Click += (s, ex) => SetMonitor(monitor);
+                    displayItem.Click += (_, _) => SetMonitor(monitor);
                     displayMenu.Items.Add(displayItem);
                 }
                 cm.Items.Add(displayMenu);
@@ -304,13 +304,13 @@ namespace AgentDashboard
                     IsCheckable = true, 
                     IsChecked = _settings.AgentDashboard.ColorScheme == ColorScheme.Auto
                 };
-                themeAuto.Click += (s, ex) => SetColorScheme(ColorScheme.Auto);
+                themeAuto.Click += (_, _) => SetColorScheme(ColorScheme.Auto);
 
                 var themeLight = new MenuItem() { Header = AgentDashboard.Resources.Strings.app_theme_light, IsCheckable = true, IsChecked = _settings.AgentDashboard.ColorScheme == ColorScheme.Light };
-                themeLight.Click += (s, ex) => SetColorScheme(ColorScheme.Light);
+                themeLight.Click += (_, _) => SetColorScheme(ColorScheme.Light);
 
                 var themeDark = new MenuItem() { Header = AgentDashboard.Resources.Strings.app_theme_dark, IsCheckable = true, IsChecked = _settings.AgentDashboard.ColorScheme == ColorScheme.Dark };
-                themeDark.Click += (s, ex) => SetColorScheme(ColorScheme.Dark);
+                themeDark.Click += (_, _) => SetColorScheme(ColorScheme.Dark);
 
                 var colorSchemesMenu = new MenuItem()
                 {
@@ -328,13 +328,13 @@ namespace AgentDashboard
                 var mainMenuItem = new MenuItem() { Header = AgentDashboard.Resources.Strings.main_menu } ;
                 // Hands control back to MainWindow, while the exit item below only closes this
                 // window.
-                mainMenuItem.Click += async (s, ex) => await _navigationService.ShowAsync<MainWindow>();
+                mainMenuItem.Click += async (_, _) => await _navigationService.ShowAsync<MainWindow>();
                 cm.Items.Add(mainMenuItem);
             }
 
             {
                 var exitMenuItem = new MenuItem() { Header = AgentDashboard.Resources.Strings.exit };
-                exitMenuItem.Click += (s, ex) => Close();
+                exitMenuItem.Click += (_, _) => Close();
                 cm.Items.Add(exitMenuItem);
             }
         }
