@@ -1,7 +1,7 @@
 namespace AgentDashboard.Authentication;
 
 /// <summary>
-/// Classifies navigation containment and authenticated follower readiness.
+/// Classifies navigation containment and authenticated agent dashboard readiness.
 /// </summary>
 public sealed class AuthenticationRuntimeReadinessClassifier : IAuthenticationRuntimeReadinessClassifier
 {
@@ -37,8 +37,8 @@ public sealed class AuthenticationRuntimeReadinessClassifier : IAuthenticationRu
             absolutePath = "/";
         }
 
-        // The follower application is the post-login landing page: both its base
-        // route and any specific follower dashboard route count as authenticated
+        // The agent dashboard application is the post-login landing page: both its base
+        // route and any specific agent dashboard route count as authenticated
         // runtime readiness.
         if ( absolutePath.Equals(
                 "/agent-dashboards/app",
@@ -47,25 +47,25 @@ public sealed class AuthenticationRuntimeReadinessClassifier : IAuthenticationRu
             return AuthenticationNavigationOutcome.AgentDashboardRuntimeReady;
         }
 
-        const string followerByIdPathPrefix = "/agent-dashboards/app/id/";
-        if ( absolutePath.StartsWith( followerByIdPathPrefix, StringComparison.OrdinalIgnoreCase ) &&
+        const string agentDashboardByIdPathPrefix = "/agent-dashboards/app/id/";
+        if ( absolutePath.StartsWith( agentDashboardByIdPathPrefix, StringComparison.OrdinalIgnoreCase ) &&
              int.TryParse(
-                 absolutePath[ followerByIdPathPrefix.Length.. ],
+                 absolutePath[ agentDashboardByIdPathPrefix.Length.. ],
                  System.Globalization.NumberStyles.None,
                  System.Globalization.CultureInfo.InvariantCulture,
-                 out int followerDashboardId ) &&
-             followerDashboardId > 0 )
+                 out int agentDashboardId ) &&
+             agentDashboardId > 0 )
         {
             return AuthenticationNavigationOutcome.AgentDashboardRuntimeReady;
         }
 
-        const string followerPathPrefix = "/agent-dashboards/app/";
-        if ( absolutePath.StartsWith( followerPathPrefix, StringComparison.OrdinalIgnoreCase ) )
+        const string agentDashboardPathPrefix = "/agent-dashboards/app/";
+        if ( absolutePath.StartsWith( agentDashboardPathPrefix, StringComparison.OrdinalIgnoreCase ) )
         {
-            string followerRouteSegment = absolutePath[ followerPathPrefix.Length.. ];
+            string agentDashboardRouteSegment = absolutePath[ agentDashboardPathPrefix.Length.. ];
 
-            if ( !string.IsNullOrWhiteSpace( followerRouteSegment ) &&
-                 !followerRouteSegment.Contains( '/' ) )
+            if ( !string.IsNullOrWhiteSpace( agentDashboardRouteSegment ) &&
+                 !agentDashboardRouteSegment.Contains( '/' ) )
             {
                 return AuthenticationNavigationOutcome.AgentDashboardRuntimeReady;
             }
