@@ -75,7 +75,7 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
     /// Serializes regular-kind opens and ShowDashboardAsync's in-place swap, so finding an existing
     /// regular window and then replacing, swapping or creating one is not interleaved with another.
     /// </summary>
-    private readonly SemaphoreSlim _agentReplacementGate = new(1, 1);
+    private readonly SemaphoreSlim _regularReplacementGate = new(1, 1);
     private bool _shutdownRequested;
     private bool _disposed;
     /// <summary>
@@ -141,7 +141,7 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
                 && key.Kind == DashboardKind.Regular
                 && legacy.Key != key)
             {
-                await _agentReplacementGate.WaitAsync(cancellationToken);
+                await _regularReplacementGate.WaitAsync(cancellationToken);
                 replacementGateHeld = true;
                 DashboardWindowKey previousKey = legacy.Key;
                 // Captured before the await, so a close of the new key during navigation makes
@@ -204,7 +204,7 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
         {
             if (replacementGateHeld)
             {
-                _agentReplacementGate.Release();
+                _regularReplacementGate.Release();
             }
 
             _legacyGate.Release();
@@ -267,14 +267,14 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
 
         if (key.Kind == DashboardKind.Regular)
         {
-            await _agentReplacementGate.WaitAsync(cancellationToken);
+            await _regularReplacementGate.WaitAsync(cancellationToken);
             try
             {
                 return await OpenDashboardCoreAsync(key, intent, cancellationToken);
             }
             finally
             {
-                _agentReplacementGate.Release();
+                _regularReplacementGate.Release();
             }
         }
 
@@ -295,7 +295,7 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
         long intentVersion = CaptureIntentVersion(key);
         DashboardReservation? reservation;
         WindowRegistration? existing;
-        WindowRegistration? existingAgent;
+        WindowRegistration? existingRegular;
         lock (_sync)
         {
             if (_shutdownRequested)
@@ -305,11 +305,11 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
 
             // For a regular key, any open regular window under another key wins over every other
             // case.
-            existingAgent = key.Kind == DashboardKind.Regular
+            existingRegular = key.Kind == DashboardKind.Regular
                 ? _registrations.Values.FirstOrDefault(registration =>
                     registration.Key.Kind == DashboardKind.Regular && registration.Key != key)
                 : null;
-            if (existingAgent is not null)
+            if (existingRegular is not null)
             {
                 existing = null;
                 reservation = null;
@@ -342,9 +342,9 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
             }
         }
 
-        if (existingAgent is not null)
+        if (existingRegular is not null)
         {
-            return await ReplaceAgentDashboardAsync(existingAgent, key, intent, intentVersion, cancellationToken);
+            return await ReplaceRegularDashboardAsync(existingRegular, key, intent, intentVersion, cancellationToken);
         }
 
         if (existing is not null)
@@ -357,7 +357,7 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
                 {
                     // Any other regular windows still registered are closed, leaving this one as
                     // the only regular window.
-                    CloseOtherAgentChildren(key);
+                    CloseOtherRegularDashboards(key);
                 }
 
                 if (key.Kind == DashboardKind.Regular && _overviewActivationService is not null)
@@ -391,7 +391,7 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
             created.Controller.Activate();
             if (key.Kind == DashboardKind.Regular)
             {
-                CloseOtherAgentChildren(key);
+                CloseOtherRegularDashboards(key);
             }
 
             if (key.Kind == DashboardKind.Regular && _overviewActivationService is not null)
@@ -451,7 +451,7 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
     /// the closed dashboards keep their startup entries and intent versions, and OnControllerClosed
     /// does not reactivate the overview for it.
     /// </summary>
-    private void CloseOtherAgentChildren(DashboardWindowKey key)
+    private void CloseOtherRegularDashboards(DashboardWindowKey key)
     {
         WindowRegistration[] others;
         lock (_sync)
@@ -481,7 +481,7 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
     /// Keeps the open regular window and swaps its content to key instead of creating a second
     /// window, then re-keys the registration.
     /// </summary>
-    private async Task<DashboardWindowOpenOutcome> ReplaceAgentDashboardAsync(
+    private async Task<DashboardWindowOpenOutcome> ReplaceRegularDashboardAsync(
         WindowRegistration registration,
         DashboardWindowKey key,
         DashboardWindowOpenIntent intent,
@@ -770,7 +770,7 @@ public sealed class DashboardWindowManager : IDashboardWindowManager, IDashboard
         _shutdownSource.Dispose();
         _closeSource.Dispose();
         _legacyGate.Dispose();
-        _agentReplacementGate.Dispose();
+        _regularReplacementGate.Dispose();
     }
 
     /// <summary>
