@@ -12,8 +12,8 @@ public static class DesktopSettingsBridgeMessages
     {
         return JsonSerializer.Serialize(new
         {
-            type = "desktopSettingsBridgeReady",
-            version = 1
+            type = DesktopSettingsBridgeContract.ReadyType,
+            version = DesktopSettingsBridgeContract.Version
         });
     }
 
@@ -23,8 +23,8 @@ public static class DesktopSettingsBridgeMessages
     {
         return JsonSerializer.Serialize(new
         {
-            type = "desktopSettingsOpenResult",
-            version = 1,
+            type = DesktopSettingsBridgeContract.ResultType,
+            version = DesktopSettingsBridgeContract.Version,
             requestId = request.RequestId.ToString("D"),
             outcome = outcome switch
             {

@@ -20,7 +20,7 @@ public sealed class DesktopSettingsOpenRequestParser
         // The limit counts UTF-8 bytes, not characters: 600 two-byte characters make 1,200 bytes
         // and are rejected before any parsing.
         if (string.IsNullOrEmpty(message) ||
-            Encoding.UTF8.GetByteCount(message) > 1024)
+            Encoding.UTF8.GetByteCount(message) > DesktopSettingsBridgeContract.MaximumMessageBytes)
         {
             return false;
         }
@@ -31,8 +31,8 @@ public sealed class DesktopSettingsOpenRequestParser
             var root = document.RootElement;
             if (root.ValueKind != JsonValueKind.Object ||
                 !HasExactProperties(root, "type", "version", "requestId") ||
-                !HasString(root, "type", "desktopSettingsOpenRequest") ||
-                !HasInt(root, "version", 1) ||
+                !HasString(root, "type", DesktopSettingsBridgeContract.OpenType) ||
+                !HasInt(root, "version", DesktopSettingsBridgeContract.Version) ||
                 !TryReadCanonicalRequestId(root, out var requestId))
             {
                 return false;
