@@ -9,6 +9,7 @@ using AgentDashboard.Preferences;
 using AgentDashboard.UserMode.Coordination;
 using AgentDashboard.Authentication.Oidc;
 using AgentDashboard.WebView;
+using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Linq;
 
@@ -27,7 +28,7 @@ public sealed class DashboardWindowControllerFactory : IDashboardWindowControlle
 
     private readonly SettingsManager _settingsManager;
 
-    private readonly AgentDashboard.LinkedDashboards.AgentDashboardLinkedDashboardMenuContributor _linkedDashboardMenuContributor;
+    private readonly AgentDashboardLinkedDashboardMenuContributor _linkedDashboardMenuContributor;
 
     private readonly IOverviewActivationService _overviewActivationService;
 
@@ -43,7 +44,7 @@ public sealed class DashboardWindowControllerFactory : IDashboardWindowControlle
             IDashboardLifecycleDiagnostics diagnostics,
             IApplicationUserMessageService userMessageService, 
             SettingsManager settingsManager,
-            AgentDashboard.LinkedDashboards.AgentDashboardLinkedDashboardMenuContributor linkedDashboardMenuContributor,
+            AgentDashboardLinkedDashboardMenuContributor linkedDashboardMenuContributor,
             IOverviewActivationService overviewActivationService,
             IServiceProvider serviceProvider,
             DesktopSessionManager desktopSessionManager)
@@ -75,9 +76,9 @@ public sealed class DashboardWindowControllerFactory : IDashboardWindowControlle
         IDashboardWindowView window;
         if (kind == DashboardKind.Agent)
         {
-            var lifecycle = (IApplicationLifecycle?)_serviceProvider.GetService(typeof(IApplicationLifecycle));
-            window = new AgentDashboardWindow(_settingsManager, () => (AgentDashboardWebMessageHandler?)_serviceProvider.GetService(typeof(AgentDashboardWebMessageHandler)), _linkedDashboardMenuContributor, _overviewActivationService, lifecycle, _diagnostics, monitor ?? throw new InvalidOperationException("No display is available for the Agent Dashboard."),
-                () => (AgentDashboardPopupBridgeSubscription)_serviceProvider.GetService(typeof(AgentDashboardPopupBridgeSubscription))!);
+            var lifecycle = _serviceProvider.GetService<IApplicationLifecycle>();
+            window = new AgentDashboardWindow(_settingsManager, () => _serviceProvider.GetService<AgentDashboardWebMessageHandler>(), _linkedDashboardMenuContributor, _overviewActivationService, lifecycle, _diagnostics, monitor ?? throw new InvalidOperationException("No display is available for the Agent Dashboard."),
+                () => _serviceProvider.GetService<AgentDashboardPopupBridgeSubscription>()!);
         }
         else
         {
