@@ -63,7 +63,6 @@ public sealed class AgentDashboardWindow : AppBarWindow, IDashboardWindowView, I
 
         ContextMenu = new ContextMenu();
         ContextMenu.Opened += (_, _) => RebuildContextMenu();
-        ContextMenu.Closed += (_, _) => { };
     }
 
     public WebView2 WebView => _activeContent.WebView;
@@ -122,7 +121,6 @@ public sealed class AgentDashboardWindow : AppBarWindow, IDashboardWindowView, I
 
         ContextMenu = new ContextMenu();
         ContextMenu.Opened += (_, _) => RebuildContextMenu();
-        ContextMenu.Closed += (_, _) => { };
 
         _settings.AgentDashboard.ColorScheme = args.ColorScheme;
 

@@ -1,7 +1,6 @@
 /*
  * Holds a screen's device id with its primary flag, and the screen and optional start mode chosen.
  */
-using AgentDashboard.Dashboards.Windowing;
 using AgentDashboard.Preferences;
 
 namespace AgentDashboard.Dashboards.Windowing;
